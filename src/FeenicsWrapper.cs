@@ -1014,13 +1014,15 @@ namespace VxEvents
                     ev.Priority = 50;
                     ev.CommonName = VideoXpert_Event_CommonName;
                     ev.MessageTemplateLong = VideoXpert_Message_Template_Long;
-                    ev.MessageTemplateShort = VideoXpert_Message_Template_Long;
+                    ev.MessageTemplateShort = VideoXpert_Message_Template_Short;
                     var addEvent = _client.AddEventTypeToAppAsync(newApp, ev).Result;
                     if (addEvent != null)
                     {
                         // set moniker on event type
                         _client.SetMonikerAsync(addEvent, new MonikerItem() { Namespace = VideoXpert_Moniker_NameSpace, Nickname = VideoXpert_Moniker_NickName });
                         success = true;
+                        // The event-type cache was loaded before the add; reload it so that the new type is found.
+                        GetEventInfo(true);
                     }
                 }
             }

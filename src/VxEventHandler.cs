@@ -3328,8 +3328,8 @@ namespace VxEvents
                     alarm2.Name = "alarm 2";
                     alarm2.Type = AlarmType.SECURITY;
 
-                    alarm1.Controllable = false;
-                    alarm1.State = ACSAlarmState.UNACK_ACTIVE;
+                    alarm2.Controllable = false;
+                    alarm2.State = ACSAlarmState.UNACK_ACTIVE;
 
                     _alarmList = new List<ACSTypes.ACSAlarm>();
 
