@@ -65,7 +65,7 @@ namespace VxEvents
             return section == null ? default( T ) : ( T )new XmlSerializer( typeof( T ) ).Deserialize( section.CreateReader() );
         }
 
-        private static string Run( VxEventHandler handler, string line )
+        internal static string Run( VxEventHandler handler, string line )
         {
             string command = line.Split( ' ' )[ 0 ].ToLower();
             string rest = line.Substring( command.Length ).Trim();

@@ -245,9 +245,9 @@ namespace VxSdkNet
         public List<Preset> Presets = new List<Preset>();
         public List<Pattern> Patterns = new List<Pattern>();
         /// <summary>
-        /// The preset or pattern last triggered.
+        /// The presets and patterns triggered, in order.
         /// </summary>
-        internal string Position;
+        internal List<string> Triggered = new List<string>();
 
         public Results.Value TriggerPreset( Preset preset )
         {
@@ -262,8 +262,8 @@ namespace VxSdkNet
         private Results.Value Trigger( bool known, string position )
         {
             if( !known ) { return Results.Value.NotFound; }
-            Position = position;
-            Server?.Print( Label + " " + position );
+            lock( Server ) { Triggered.Add( position ); }
+            Server.Print( Label + " " + position );
             return Results.Value.OK;
         }
     }
