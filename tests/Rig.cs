@@ -46,6 +46,7 @@ namespace VxEvents.Tests
                 File.Copy( seed, Path.Combine( data, Path.GetFileName( seed ) ) );
             }
             Environment.SetEnvironmentVariable( "STUBS_DATA", data );
+            AppDomain.CurrentDomain.ProcessExit += ( sender, args ) => Directory.Delete( data, true );
         }
 
         public Rig( Action<Rig> prepare = null, bool start = true )
