@@ -346,6 +346,11 @@ namespace Feenics.Keep.WebApi.Wrapper
             return Read( s => s.Apps.Where( match ) ).FirstOrDefault() ?? throw new KeyNotFoundException( "No such app" );
         }
 
+        public EventTypeInfo EventType( string key )
+        {
+            return Read( s => s.Apps.SelectMany( a => a.EventTypes ).Where( t => t.Key == key ) ).FirstOrDefault() ?? throw new KeyNotFoundException( "No event type " + key );
+        }
+
         public AppInfo AddApp( AppInfo app )
         {
             lock( this )
@@ -371,7 +376,7 @@ namespace Feenics.Keep.WebApi.Wrapper
 
         public object SetMoniker( EventTypeInfo eventType, MonikerItem moniker )
         {
-            EventTypeInfo stored = Read( s => s.Apps.SelectMany( a => a.EventTypes ).Where( t => t.Key == eventType.Key ) ).First();
+            EventTypeInfo stored = EventType( eventType.Key );
             stored.Moniker = moniker;
             Print( "moniker set on " + stored.CommonName + ": " + moniker.Namespace + "/" + moniker.Nickname );
             return null;
@@ -405,8 +410,7 @@ namespace Feenics.Keep.WebApi.Wrapper
         /// </summary>
         public EventMessageData Store( EventMessageData message, JObject data )
         {
-            EventTypeInfo eventType = Read( s => s.Apps.SelectMany( a => a.EventTypes ).Where( t => t.Key == message.EventTypeKey ) ).FirstOrDefault()
-                                      ?? throw new KeyNotFoundException( "No event type " + message.EventTypeKey );
+            EventTypeInfo eventType = EventType( message.EventTypeKey );
             message.Key = ObjectId.GenerateNewId().ToString();
             message.Href = "/instances/" + Instance.Key + "/events/" + message.Key;
             message.PublishedOn = DateTime.UtcNow;
