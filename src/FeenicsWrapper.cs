@@ -135,6 +135,8 @@ namespace VxEvents
             {
                 // Log exception
                 Trace.WriteLine("Exception in AccessXpert Login " + ex.Message);
+                success = false;
+                _loggedIn = false;
             }
 
             return success;
@@ -214,7 +216,7 @@ namespace VxEvents
             UserInfo result = null;
 
             // GetUsers may return null, in which case Find throws and the catch returns null.
-            var users = GetUsers();
+            var users = GetUsers(refresh);
             try
             {
                 result = users.Find(x => x.Key == key);
@@ -328,6 +330,7 @@ namespace VxEvents
             {
                 // Log exception
                 Trace.WriteLine("Exception in GetPeople " + ex.Message);
+                _people = null;
             }
             return _people;
         }
@@ -337,7 +340,7 @@ namespace VxEvents
             PersonInfo result = null;
 
             // GetPeople may return null, in which case Find throws and the catch returns null.
-            var people = GetPeople();
+            var people = GetPeople(refresh);
             try
             {
                 result = people.Find(x => x.Key == key);
@@ -350,15 +353,15 @@ namespace VxEvents
             return result;
         }
         /// <summary>
-        /// A null or empty server result leaves the controller cache as it was. On an instance with
-        /// no controllers the cache stays null, and each GetController call fetches again.
+        /// The cache is cleared before fetching, so a null or empty server result or a failed fetch
+        /// leaves null. On an instance with no controllers each GetController call fetches again.
         /// </summary>
         public List<ControllerInfo> GetControllers(bool refresh = false)
         {
             if (_controllers != null && !refresh)
                 return _controllers;
 
-            _users = null;
+            _controllers = null;
             try
             {
                 if (_client != null && _instanceInfo != null)
@@ -966,7 +969,7 @@ namespace VxEvents
             bool exists = false;
             try
             {
-                var evInfo = GetEventInfo().Single(x => x.Key.CommonName == VideoXpert_Service_CommonName).Value.Where(x => x.CommonName == VideoXpert_Event_CommonName).Single();
+                var evInfo = GetEventInfo(true).Single(x => x.Key.CommonName == VideoXpert_Service_CommonName).Value.Where(x => x.CommonName == VideoXpert_Event_CommonName).Single();
                 if (evInfo != null)
                     exists = true;
             }
@@ -1019,7 +1022,7 @@ namespace VxEvents
                     if (addEvent != null)
                     {
                         // set moniker on event type
-                        _client.SetMonikerAsync(addEvent, new MonikerItem() { Namespace = VideoXpert_Moniker_NameSpace, Nickname = VideoXpert_Moniker_NickName });
+                        _client.SetMonikerAsync(addEvent, new MonikerItem() { Namespace = VideoXpert_Moniker_NameSpace, Nickname = VideoXpert_Moniker_NickName }).Wait();
                         success = true;
                         // The event-type cache was loaded before the add; reload it so that the new type is found.
                         GetEventInfo(true);

@@ -2036,9 +2036,9 @@ namespace VxEvents
 
         /// <summary>
         /// A configured property matches when the event has the same key and its value contains the
-        /// configured value as a substring. For example, "Door 1" matches "Door 12". A configured
-        /// AckState is compared to the event's enum name ignoring case, and an empty AckState
-        /// accepts any state.
+        /// configured value as a substring. For example, "Door 1" matches "Door 12". Every configured
+        /// property must match. A configured AckState is compared to the event's enum name ignoring
+        /// case, and an empty AckState accepts any state.
         /// </summary>
         private bool SituationMatch( VxSituation situation, VxSdkNet.Event systemEvent, ref bool isMatchingAcknowledgement )
         {
@@ -2056,6 +2056,10 @@ namespace VxEvents
                             matched = true;
                             break;
                         }
+                    }
+                    if( !matched )
+                    {
+                        break;
                     }
                 }
             }
@@ -2125,6 +2129,7 @@ namespace VxEvents
 
                 connected = false;
 
+                vxSystem.Dispose();
                 vxSystem = null;
             }
 
@@ -2844,9 +2849,12 @@ namespace VxEvents
             }
 
             status += "\n\nVideoXpert Subscriptions:";
-            foreach( Situation situation in _subscribeSituations )
+            if( _subscribeSituations != null )
             {
-                status += "\n   " + situation.Type;
+                foreach( Situation situation in _subscribeSituations )
+                {
+                    status += "\n   " + situation.Type;
+                }
             }
 
             if( _feenicsWrapper != null )
@@ -2863,7 +2871,7 @@ namespace VxEvents
 
                 status += "\n\nEvent type injected into AccessXpert:";
                 EventTypeInfo vxEventInfo = _feenicsWrapper.GetEventInfo( _vxEventKey );
-                status += "\n   " + _vxEventKey + " " + vxEventInfo.CommonName;
+                status += "\n   " + _vxEventKey + " " + vxEventInfo?.CommonName;
             }
 
             return status;
@@ -2875,15 +2883,18 @@ namespace VxEvents
 
             status += "Access Point Status: \n";
             List<ACSAccessPoint> accessPointList = this.GetAccessPointList();
-            foreach( ACSAccessPoint accessPoint in accessPointList )
+            lock( _axDoorLock )
             {
-                status += accessPoint.Name + "\n";
-                status += "   " + accessPoint.Id + "\n";
-                status += "   " + accessPoint.Status + "\n";
-                status += "   Cameras:\n";
-                foreach( string cameraId in accessPoint.AssociatedCameras )
+                foreach( ACSAccessPoint accessPoint in accessPointList )
                 {
-                    status += "      " + cameraId + "\n";
+                    status += accessPoint.Name + "\n";
+                    status += "   " + accessPoint.Id + "\n";
+                    status += "   " + accessPoint.Status + "\n";
+                    status += "   Cameras:\n";
+                    foreach( string cameraId in accessPoint.AssociatedCameras )
+                    {
+                        status += "      " + cameraId + "\n";
+                    }
                 }
             }
 

@@ -308,6 +308,7 @@ namespace VxEvents.Tests
                 Assert.Contains( "Connected to VideoXpert", Program.Run( rig.Ready().Handler, "status" ) );
                 Assert.Empty( expired.Vx.Read( s => s.Sessions ) );
                 Assert.Empty( expired.Vx.Read( s => s.Devices ) );
+                Assert.Contains( "NOT connected to VideoXpert", Program.Run( expired.Handler, "status" ) );
 
                 rig.Vx.GraceEnds = DateTime.UtcNow;
                 Rig.Until( () => rig.Vx.Read( s => s.Sessions ).Count == 0 );

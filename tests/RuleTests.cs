@@ -80,6 +80,7 @@ namespace VxEvents.Tests
 
             Assert.Equal( ( true, false ), match( new VxSituation() { properties = zone( "Door 1" ) }, Event.AckStates.Unacknowledged ) );
             Assert.Equal( ( false, false ), match( new VxSituation() { properties = zone( "Door 3" ) }, Event.AckStates.Unacknowledged ) );
+            Assert.Equal( ( false, false ), match( new VxSituation() { properties = zone( "Door 3" ).Concat( zone( "Door 1" ) ).ToArray() }, Event.AckStates.Unacknowledged ) );
             Assert.Equal( ( true, true ), match( new VxSituation() { AckState = "manual" }, Event.AckStates.Manual ) );
             Assert.Equal( ( false, false ), match( new VxSituation() { AckState = "Auto" }, Event.AckStates.Manual ) );
         }
