@@ -776,24 +776,23 @@ namespace VxEvents
             const int dataSourceRefreshTime = 240; // 4.0 minutes
             const int situationRefreshTime = 1800; // 30.0 minutes
             const int testConnectionTime  = 120; // 2.0 minutes
-            const int doorReconnectTime   = 30;  // 0.5 minutes
+            const int alarmTestTime       = 30;  // 0.5 minutes
 
             TimeSpan monitorInterval      = new TimeSpan( 0, 0, monitorRefreshTime );
             TimeSpan dataSourceInterval   = new TimeSpan( 0, 0, dataSourceRefreshTime );
             TimeSpan situationInterval    = new TimeSpan( 0, 0, situationRefreshTime );
             TimeSpan connectInterval      = new TimeSpan( 0, 0, testConnectionTime );
-            TimeSpan alarmTestInterval    = new TimeSpan( 0, 0, doorReconnectTime );
+            TimeSpan alarmTestInterval    = new TimeSpan( 0, 0, alarmTestTime );
 
             DateTime nextMonitorRefresh     = DateTime.Now + monitorInterval;
             DateTime nextDataSourceRefresh  = DateTime.Now + dataSourceInterval;
             DateTime nextSituationRefresh   = DateTime.Now + situationInterval;
             DateTime nextConnectionTest     = DateTime.Now + connectInterval;
-            // The door resync uses connectInterval, every 2 minutes. doorReconnectTime drives only
-            // the alarm test, every 30 seconds.
+            // The door resync uses connectInterval, every 2 minutes.
             DateTime nextDoorUpdate         = DateTime.Now + connectInterval;
             DateTime nextAlarmTest          = DateTime.Now + alarmTestInterval;
 
-            int alarmtToTest = 0;
+            int alarmToTest = 0;
 
             ACSAlarmState alarmState = ACSAlarmState.INACTIVE;
 
@@ -970,21 +969,21 @@ namespace VxEvents
                 {
                     // flip on and off alarms
 
-                    if( alarmtToTest == 0 )
+                    if( alarmToTest == 0 )
                     {
-                        alarmtToTest = 1;
+                        alarmToTest = 1;
                     }
                     else
                     {
-                        alarmtToTest = 0;
+                        alarmToTest = 0;
                     }
 
                     List<ACSAlarm> alarmList = this.GetAlarmList();
                     if( alarmList != null )
                     {
-                        if( alarmList.Count > alarmtToTest )
+                        if( alarmList.Count > alarmToTest )
                         {
-                            ACSAlarm alarm = alarmList[alarmtToTest];
+                            ACSAlarm alarm = alarmList[alarmToTest];
                             if( alarm != null )
                             {
                                 if( alarm.State == ACSAlarmState.ACTIVE )
@@ -995,7 +994,7 @@ namespace VxEvents
                                 {
                                     alarmState = ACSAlarmState.ACTIVE;
                                 }
-                                this.SetAlarmState( alarmtToTest, alarmState );
+                                this.SetAlarmState( alarmToTest, alarmState );
                             }
                         }
                     }
@@ -1721,17 +1720,17 @@ namespace VxEvents
                                     Trace.WriteLineIf( _debugLevel > 1, "   Situation time: " + situation.Time );
                                     Trace.WriteLineIf( _debugLevel > 1, "   Search start time: " + searchTime );
 
-                                    DateTime tickCount = _feenicsWrapper.GetServerTime();
-                                    Trace.WriteLineIf( _debugLevel > 1, "   Keep instance time: " + tickCount );
+                                    DateTime serverTime = _feenicsWrapper.GetServerTime();
+                                    Trace.WriteLineIf( _debugLevel > 1, "   Keep instance time: " + serverTime );
 
                                     // If the access server's clock is behind the start of the
                                     // search window, the search starts five minutes before the
                                     // server's own time instead. For example, with the server at
                                     // 11:50:00 and a situation at 12:00:30, the search starts at
                                     // 11:45:00.
-                                    if( tickCount < searchTime )
+                                    if( serverTime < searchTime )
                                     {
-                                        searchTime = tickCount - new TimeSpan( 0, 5, 0 ); // HostTime may be set far in the past
+                                        searchTime = serverTime - new TimeSpan( 0, 5, 0 ); // HostTime may be set far in the past
                                         Trace.WriteLineIf( _debugLevel > 1, " Out of sync detected, attempting search at time: " + searchTime );
                                     }
 
