@@ -60,7 +60,7 @@ namespace VxEvents
             // Finalizer calls Dispose(false)
             Dispose(false);
         }
-        #endregion region
+        #endregion
 
         public void SetDebugLevel(int debugLevel)
         {
@@ -72,9 +72,8 @@ namespace VxEvents
         {
             // A client without credentials is used, so this works without logging in.
             var sysInfo = new Client(_feenicsHostUrl, null, null).GetSysInfo().Result;
-            string s = String.Format("ServerId: {0}\r\nVersion: {1}\r\nServer Time: {2}"
+            return String.Format("ServerId: {0}\r\nVersion: {1}\r\nServer Time: {2}"
                 , sysInfo.ServerId, sysInfo.Version, sysInfo.ServerTime);
-            return s;
         }
         public DateTime GetServerTime()
         {
@@ -89,9 +88,8 @@ namespace VxEvents
         {
             var sysInfo = await new Client(_feenicsHostUrl, null, null).GetSysInfo();
 
-            string s = String.Format("ServerId: {0}\r\nVersion: {1}\r\nServer Time: {2}"
+            return String.Format("ServerId: {0}\r\nVersion: {1}\r\nServer Time: {2}"
                 , sysInfo.ServerId, sysInfo.Version, sysInfo.ServerTime);
-            return s;
         }
 
         /// <summary>
@@ -570,7 +568,7 @@ namespace VxEvents
             // The cache is replaced by an empty dictionary before loading. If the app list is null
             // or a request throws, whatever was added so far stays cached, and later calls return
             // it without reloading unless refresh is true.
-            if (_appEventList == null | refresh)
+            if (_appEventList == null || refresh)
             {
                 _appEventList = new Dictionary<AppInfo, List<EventTypeInfo>>();
 
@@ -604,16 +602,16 @@ namespace VxEvents
         public EventTypeInfo GetEventInfo(string eventKey)
         {
             // Returns the first match in dictionary order, or null when the key is not found.
-            EventTypeInfo result = null; ;
+            EventTypeInfo result = null;
             try
             {
-                foreach (var e in GetEventInfo().Values)
+                foreach (var eventTypes in GetEventInfo().Values)
                 {
-                    foreach (var ex in e)
+                    foreach (var eventType in eventTypes)
                     {
-                        if (ex.Key == eventKey)
+                        if (eventType.Key == eventKey)
                         {
-                            result = ex;
+                            result = eventType;
                             break;
                         }
                     }
@@ -650,12 +648,12 @@ namespace VxEvents
             List<string> result = new List<string>();
             try
             {
-                foreach (var e in GetEventInfo().Values)
-                    foreach (var ex in e)
+                foreach (var eventTypes in GetEventInfo().Values)
+                    foreach (var eventType in eventTypes)
                     {
-                        if (ex.CommonName.Contains(filter))
+                        if (eventType.CommonName.Contains(filter))
                         {
-                            result.Add(ex.Key);
+                            result.Add(eventType.Key);
                         }
                     }
             }
