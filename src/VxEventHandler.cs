@@ -1352,19 +1352,16 @@ namespace VxEvents
             if( situationType.Contains( "system/access_" ) && reader != null )
             {
                 // Optional data
-                KeyValuePair<string, string> prop1 = new KeyValuePair<string, string>( "access_point_id", reader.Key );
-                properties.Add( prop1 );
+                properties.Add( new KeyValuePair<string, string>( "access_point_id", reader.Key ) );
 
-                KeyValuePair<string, string> prop2 = new KeyValuePair<string, string>( "access_point_name", reader.CommonName );
-                properties.Add( prop2 );
+                properties.Add( new KeyValuePair<string, string>( "access_point_name", reader.CommonName ) );
             }
 
             if( extraProperties != null )
             {
                 foreach( VxSituationProperty prop in extraProperties )
                 {
-                    KeyValuePair<string, string> kvp = new KeyValuePair<string, string>( prop.Key, prop.Value );
-                    properties.Add( kvp );
+                    properties.Add( new KeyValuePair<string, string>( prop.Key, prop.Value ) );
                 }
             }
 
@@ -1416,8 +1413,7 @@ namespace VxEvents
                 // key>","card_id":"1234","user_id":"<person key>","user_name":"J
                 // Smith","controller_id":"<controller key>"}.
                 string jsonEncoded = Newtonsoft.Json.JsonConvert.SerializeObject( data );
-                KeyValuePair<string, string> prop3 = new KeyValuePair<string, string>( "_data", jsonEncoded );
-                properties.Add( prop3 );
+                properties.Add( new KeyValuePair<string, string>( "_data", jsonEncoded ) );
             }
 
             if( properties.Count > 0 )
@@ -1863,8 +1859,7 @@ namespace VxEvents
 
                     foreach( byte aByte in ( byte[] )kvp.Value )
                     {
-                        string aNum = Convert.ToString( aByte );
-                        value = value + aNum + " ";
+                        value = value + Convert.ToString( aByte ) + " ";
                     }
                     expandedEventData.Add( keyRoot + kvp.Key, value );
                 }
@@ -2047,10 +2042,9 @@ namespace VxEvents
                 foreach( VxSituationProperty property in situation.properties )
                 {
                     matched = false;
-                    KeyValuePair<string, string> prop = new KeyValuePair<string, string>( property.Key, property.Value );
                     foreach( KeyValuePair<string, string> evtProp in systemEvent.Properties )
                     {
-                        if( evtProp.Key == prop.Key && evtProp.Value.Contains( prop.Value ) )
+                        if( evtProp.Key == property.Key && evtProp.Value.Contains( property.Value ) )
                         {
                             matched = true;
                             break;
@@ -2065,8 +2059,7 @@ namespace VxEvents
 
             if( matched && !String.IsNullOrEmpty( situation.AckState ) )
             {
-                string state = systemEvent.AckState.ToString();
-                if( situation.AckState.ToUpper() != state.ToUpper() )
+                if( situation.AckState.ToUpper() != systemEvent.AckState.ToString().ToUpper() )
                 {
                     matched = false;
                 }
@@ -2712,10 +2705,9 @@ namespace VxEvents
                     {
                         DataSource source = GetCamera( camera );
 
-                        DateTime localTime = DateTime.Now;
                         NewBookmark bookmark = new NewBookmark();
                         bookmark.Description = description; // Description
-                        bookmark.Time = localTime.ToUniversalTime(); // Time
+                        bookmark.Time = DateTime.Now.ToUniversalTime(); // Time
                         bookmark.DataSourceId = source.Id; // StreamId
                         Results.Value result = vx.AddBookmark( bookmark );
                         if( result != Results.Value.OK )
@@ -3019,11 +3011,9 @@ namespace VxEvents
 
             List<KeyValuePair<string, string>> properties = new List<KeyValuePair<string, string>>();
 
-            KeyValuePair<string, string> prop1 = new KeyValuePair<string, string>( "access_point_id", ap.Id );
-            properties.Add( prop1 );
+            properties.Add( new KeyValuePair<string, string>( "access_point_id", ap.Id ) );
 
-            KeyValuePair<string, string> prop2 = new KeyValuePair<string, string>( "access_point_name", ap.Name );
-            properties.Add( prop2 );
+            properties.Add( new KeyValuePair<string, string>( "access_point_name", ap.Name ) );
 
             newEvent.Properties = properties;
 
@@ -3070,8 +3060,7 @@ namespace VxEvents
 
             List<KeyValuePair<string, string>> properties = new List<KeyValuePair<string, string>>();
 
-            KeyValuePair<string, string> prop1 = new KeyValuePair<string, string>( "alarm_id", alarm.Id );
-            properties.Add( prop1 );
+            properties.Add( new KeyValuePair<string, string>( "alarm_id", alarm.Id ) );
 
             int alarmIndex = 0;
             // The index is taken from the id text. "uuid:alarm2" gives 1 and "uuid:alarm1" gives
@@ -3081,11 +3070,9 @@ namespace VxEvents
                 alarmIndex = 1;
             }
 
-            KeyValuePair<string, string> prop2 = new KeyValuePair<string, string>( "alarm_index", alarmIndex.ToString() );
-            properties.Add( prop2 );
+            properties.Add( new KeyValuePair<string, string>( "alarm_index", alarmIndex.ToString() ) );
 
-            KeyValuePair<string, string> prop3 = new KeyValuePair<string, string>( "alarm_name", alarm.Name );
-            properties.Add( prop3 );
+            properties.Add( new KeyValuePair<string, string>( "alarm_name", alarm.Name ) );
 
             newEvent.Properties = properties;
 
@@ -3807,9 +3794,7 @@ namespace VxEvents
 
             try
             {
-                string key = condition.Id;
-
-                MercuryReaderInfo reader = _feenicsWrapper.GetReader( key );
+                MercuryReaderInfo reader = _feenicsWrapper.GetReader( condition.Id );
 
                 if( condition.Status == ACSAccessPointStatus.LOCKED )
                 {
